@@ -26,7 +26,7 @@ internal static class ClientSettings
     private const string FileName = "settings.json";
 
     public static string PathFor(string clientExe)
-        => System.IO.Path.Combine(System.IO.Path.GetDirectoryName(clientExe) ?? ".", FileName);
+        => Path.Combine(Path.GetDirectoryName(clientExe) ?? ".", FileName);
 
     /// <summary>Reads the snapshot, or null when absent/unreadable.</summary>
     public static ClientSettingsSnapshot? TryRead(string clientExe)
@@ -112,7 +112,7 @@ internal static class ClientSettings
         // Keep a valid existing pack wiring; only a missing or unusable
         // asset_pack_path is rewritten to the managed pack.
         if (!string.IsNullOrWhiteSpace(packRoot)
-            && File.Exists(System.IO.Path.Combine(packRoot, "manifest.json")))
+            && File.Exists(Path.Combine(packRoot, "manifest.json")))
         {
             // A non-string asset_pack_path (number, object) counts as missing and gets replaced by
             // packRoot.
@@ -220,12 +220,12 @@ internal static class ClientSettings
         {
             // Trailing separators are trimmed so GetDirectoryName yields the real parent instead
             // of the same folder.
-            var dir = path.TrimEnd(System.IO.Path.DirectorySeparatorChar, System.IO.Path.AltDirectorySeparatorChar);
-            if (File.Exists(System.IO.Path.Combine(dir, "manifest.json"))) return true;
+            var dir = path.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
+            if (File.Exists(Path.Combine(dir, "manifest.json"))) return true;
 
-            var parent = System.IO.Path.GetDirectoryName(dir);
+            var parent = Path.GetDirectoryName(dir);
             return !string.IsNullOrEmpty(parent)
-                && File.Exists(System.IO.Path.Combine(parent, "manifest.json"));
+                && File.Exists(Path.Combine(parent, "manifest.json"));
         }
         catch (Exception ex) when (ex is ArgumentException or IOException or NotSupportedException)
         {

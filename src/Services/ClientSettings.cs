@@ -15,11 +15,7 @@ namespace BraleVo.Services;
 /// launcher does not know about is preserved.
 /// </summary>
 internal sealed record ClientSettingsSnapshot(
-    string Ip, int Port, string? UoDirectory, string? LastServerName, string? ClientVersion)
-{
-    public string Ip { get; init; } = Ip;
-    public int Port { get; init; } = Port;
-}
+    string Ip, int Port, string? UoDirectory, string? LastServerName, string? ClientVersion);
 
 internal static class ClientSettings
 {
